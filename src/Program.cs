@@ -152,8 +152,8 @@ namespace SkylinePurge
                     Completed();
                     return 1;
 
-                case "-allIgnoreErrors":
-                case "/allIgnoreErrors":
+                case "-allignoreerrors":
+                case "/allignoreerrors":
 
 
                     Log("Running All, ignoring errors");
@@ -1078,8 +1078,8 @@ namespace SkylinePurge
 
             foreach (var item in Directory.GetDirectories(DocumentsPath))
             {
-                // The folder name is the text after the last backslash.
-                var dir = item.Substring(item.LastIndexOf("\\") + 1);
+                // The folder name is the text after the last separator, backslash or slash.
+                var dir = item.Substring(item.LastIndexOfAny(new[] { '\\', '/' }) + 1);
                 Guid guidDir = Guid.Empty;
                 if (Guid.TryParse(dir, out guidDir))
                 {
