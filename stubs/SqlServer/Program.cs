@@ -160,7 +160,7 @@ static class Program
         {
             batch.Execute(sql, parameters);
         }
-        catch (Exception ex) when (ex is SqliteException or NotSupportedException or InvalidOperationException)
+        catch (Exception ex)
         {
             error = ex.Message;
         }
