@@ -89,8 +89,7 @@ sealed class Site : IDisposable
         return folder;
     }
 
-    public bool Has(string table, int id, string column = null) =>
-        Count($"SELECT COUNT(*) FROM {table} WHERE {column ?? table.Trim('[', ']') + "Id"} = '{Id(id)}'") > 0;
+    public bool Has(string table, int id) => Count($"SELECT COUNT(*) FROM {table} WHERE {table.Trim('[', ']')}Id = '{Id(id)}'") > 0;
 
     public long Count(string sql) => Convert.ToInt64(Value(sql));
 

@@ -56,7 +56,7 @@ static class Program
                 {
                     case 0x12: reply.PreLogin(); break;
                     case 0x10: reply.LoginAck(); break;
-                    case 0x01: Run(reply, db, Encoding.Unicode.GetString(message, AllHeadersLength(message), message.Length - AllHeadersLength(message)), new(), false); break;
+                    case 0x01: Run(reply, db, Encoding.Unicode.GetString(message[AllHeadersLength(message)..]), new(), false); break;
                     case 0x03: Rpc(reply, db, message); break;
                     default: continue;
                 }
