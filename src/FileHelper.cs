@@ -83,12 +83,11 @@ namespace SkylinePurge
         {
             if (File.Exists(site.Path + @"\bin\Zalrivex.Skyline.Library.dll"))
             {
-                var dllBytes = File.ReadAllBytes(site.Path + @"\bin\Zalrivex.Skyline.Library.dll");
                 try
                 {
-                    // Loading from bytes leaves no lock on the site's file, so the folder can
-                    // still be deleted afterwards.
-                    return Assembly.Load(dllBytes).GetName().Version.ToString();
+                    // Only the name is read: nothing is loaded into the process, and no lock is
+                    // left on the site's file, so the folder can still be deleted afterwards.
+                    return AssemblyName.GetAssemblyName(site.Path + @"\bin\Zalrivex.Skyline.Library.dll").Version.ToString();
                 }
                 catch (Exception exc)
                 {

@@ -399,8 +399,8 @@ namespace SkylinePurge
 
         /// <summary>
         /// Copies tracking rows to the archive, then deletes orders placed before the cutoff along
-        /// with all their dependent rows. Returns false only if the archive copy fails, the date
-        /// text fails or an exception escapes. The result of the first batch is not checked.
+        /// with all their dependent rows. Returns false if the archive copy, the date text or the
+        /// delete of the orders before the cutoff fails. The result of the first batch is not checked.
         /// </summary>
         static bool DeleteOrders(int days)
         {
@@ -493,7 +493,7 @@ namespace SkylinePurge
                 sql2.AppendLine("DELETE FROM OrderStatusTracking WHERE OrderDetailId IN (SELECT OrderDetailId FROM #TempTable)");
                 sql2.AppendLine("DELETE FROM [OrderDetail] WHERE OrderDetailId IN (SELECT OrderDetailId FROM #TempTable)");
                 sql2.AppendLine("DELETE FROM [Order] WHERE OrderId in (select orderid FROM #TempTable)");
-                NonQuery(sql2.ToString(), new SqlParameter("@PurgeDate", purgeDate.Date));
+                if (!NonQuery(sql2.ToString(), new SqlParameter("@PurgeDate", purgeDate.Date))) return false;
             }
             catch (Exception ex)
             {
@@ -760,8 +760,9 @@ namespace SkylinePurge
         /// <summary>
         /// Deletes two sets of documents and their folders. The first set is documents with no
         /// LibraryId. The second is documents created before the cutoff, not used by any
-        /// OrderDetail and not in a library linked to RoleLibrary. Always returns true once the
-        /// date text succeeds. SQL results and folder errors are only logged.
+        /// OrderDetail and not in a library linked to RoleLibrary. Returns false, before any of
+        /// that set's folders are deleted, if a set cannot be read or deleted from the database.
+        /// Folder errors are only logged.
         /// </summary>
         static bool DeleteDocuments(int days)
 
@@ -794,10 +795,11 @@ namespace SkylinePurge
             // The ids are read before the delete so that the folders can still be found
             // afterwards.
             returnList = GetGuidList("SELECT DocumentID FROM Document WHERE libraryid IS NULL");
+            if (returnList == null) return false;
 
             int index = returnList.Count;
             Log("Removing " + index + " deleted documents from Database");
-            NonQuery(sql.ToString());
+            if (!NonQuery(sql.ToString())) return false;
 
             Log("Deleting the folders for the deleted documents");
             foreach (var toDelete in returnList)
@@ -828,6 +830,7 @@ namespace SkylinePurge
             sql.AppendLine("AND DocumentId NOT IN (SELECT doc.DocumentId FROM Document doc WHERE doc.LibraryId IN (SELECT LibraryId FROM RoleLibrary))");
 
             returnList = GetGuidList(sql.ToString(), new SqlParameter("@PurgeDate", purgeDate.Date));
+            if (returnList == null) return false;
 
 
             Log("Removing " + returnList.Count + " documents older than " + purgeDateString + " from Database");
@@ -842,7 +845,7 @@ namespace SkylinePurge
             sql.AppendLine("DELETE FROM Document");
             sql.AppendLine("WHERE CreatedDate < @PurgeDate AND DocumentId NOT IN (SELECT documentid FROM OrderDetail WHERE DocumentId IS NOT NULL)");
             sql.AppendLine("AND DocumentId NOT IN (SELECT doc.DocumentId FROM Document doc WHERE doc.LibraryId IN (SELECT LibraryId FROM RoleLibrary))");
-            NonQuery(sql.ToString(), new SqlParameter("@PurgeDate", purgeDate.Date));
+            if (!NonQuery(sql.ToString(), new SqlParameter("@PurgeDate", purgeDate.Date))) return false;
 
             Log("Deleting " + returnList.Count + " Documents Folders");
             foreach (var toDelete in returnList)
@@ -985,6 +988,7 @@ namespace SkylinePurge
                 return false;
             }
 
+            bool archived = true;
             try
             {
                 /* We need a list of all the portals in teh system */
@@ -1007,7 +1011,7 @@ namespace SkylinePurge
                         System.Guid portalId = myReader.GetGuid(0);
                         System.Guid orderDetailStatusId = myReader.GetGuid(1);
 
-                        NonQuery("UPDATE od SET od.ProductXml = '.',od.Jdf = '.', od.OrderDetailStatusId = @OrderDetailStatusId"
+                        archived &= NonQuery("UPDATE od SET od.ProductXml = '.',od.Jdf = '.', od.OrderDetailStatusId = @OrderDetailStatusId"
                         + " FROM OrderDetail od join [Order] o on od.OrderId = o.OrderId WHERE o.OrderDate < @PurgeDate"
                         + " AND o.PortalId = @PortalId AND OrderDetailStatusId IN (SELECT OrderDetailStatusId FROM OrderDetailStatus WHERE Complete = 1 )",
                         new SqlParameter("@OrderDetailStatusId", orderDetailStatusId),
@@ -1023,7 +1027,7 @@ namespace SkylinePurge
                 LogHelper.LogToFile("!!! Unexpected error in Completed: " + ex.Message);
                 return false;
             }
-            return true;
+            return archived;
         }
 
         /// <summary>
@@ -1064,8 +1068,9 @@ namespace SkylinePurge
 
         /// <summary>
         /// Deletes every folder under DocumentsPath whose name parses as a GUID that is not a
-        /// DocumentId in the Document table. Folders with other names are never touched. Always
-        /// returns true, and individual delete failures are only logged.
+        /// DocumentId in the Document table. Folders with other names are never touched. Returns
+        /// false, deleting nothing, if the DocumentIds cannot be read; individual delete failures
+        /// are only logged.
         /// </summary>
         static bool Orphaned()
         {
@@ -1075,6 +1080,7 @@ namespace SkylinePurge
             OrphanedDirs = new List<Guid>();
 
             List<Guid> sqlDocumentIds = GetGuidList("SELECT DocumentId FROM Document");
+            if (sqlDocumentIds == null) return false;
 
             foreach (var item in Directory.GetDirectories(DocumentsPath))
             {

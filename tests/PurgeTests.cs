@@ -100,6 +100,12 @@ public class PurgeTests
         Assert.True(site.Has("OrderDetail", 4));
         Assert.Equal(11, site.TrackingLeft(3, 4));
         Assert.False(site.Has("OrderDetail", 5));
+
+        using var refusing = new Site();
+        refusing.Order(1, 60);
+        refusing.Detail(2, 1);
+        refusing.RefuseDelete("[Order]", 1);
+        Assert.Equal(Failed, refusing.Purge("-orders").ExitCode);
     }
 
     [Fact]
@@ -123,6 +129,18 @@ public class PurgeTests
             Assert.Equal(document > 2, Directory.Exists(Path.Combine(site.Documents, Site.Id(document))));
         }
         Assert.Equal(0, site.Count("SELECT COUNT(*) FROM BasketItem"));
+
+        // The database refuses to delete the document without a library, then the old one.
+        foreach (int refused in new[] { 1, 2 })
+        {
+            using var refusing = new Site();
+            refusing.Document(1, 0, 5);
+            refusing.Document(2, 92, 60);
+            for (int document = 1; document <= 2; document++) refusing.DocumentFolder(Site.Id(document), "page00001.jpg");
+            refusing.RefuseDelete("Document", refused);
+            Assert.Equal(Failed, refusing.Purge("-documents").ExitCode);
+            Assert.True(Directory.Exists(Path.Combine(refusing.Documents, Site.Id(refused))));
+        }
     }
 
     [Fact]
@@ -194,6 +212,12 @@ public class PurgeTests
         Assert.False(Directory.Exists(orphaned));
         Assert.True(Directory.Exists(kept));
         Assert.True(Directory.Exists(other));
+
+        using var unread = new Site();
+        unread.Sql("DROP TABLE Document");
+        orphaned = unread.DocumentFolder(Site.Id(2), "page00001.jpg");
+        Assert.Equal(Failed, unread.Purge("-orphaned").ExitCode);
+        Assert.True(Directory.Exists(orphaned));
     }
 
     [Fact]

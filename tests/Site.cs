@@ -89,6 +89,13 @@ sealed class Site : IDisposable
         return folder;
     }
 
+    /// <summary>Starts the database, with the rows given so far, and has it refuse to delete one of them, as a constraint would.</summary>
+    public void RefuseDelete(string table, int id)
+    {
+        StartServer();
+        Value($"CREATE TRIGGER Refuse BEFORE DELETE ON {table} WHEN OLD.{table.Trim('[', ']')}Id = '{Id(id)}' BEGIN SELECT RAISE(ABORT, 'refused'); END");
+    }
+
     public bool Has(string table, int id) => Count($"SELECT COUNT(*) FROM {table} WHERE {table.Trim('[', ']')}Id = '{Id(id)}'") > 0;
 
     public long Count(string sql) => Convert.ToInt64(Value(sql));
