@@ -79,7 +79,7 @@ namespace SkylinePurge
         /// <summary>
         /// Returns an empty string when the library is absent or cannot be loaded.
         /// </summary>
-        public static string GetAssembyVersion(ObjectHelper.WebSite site)
+        public static string GetAssemblyVersion(ObjectHelper.WebSite site)
         {
             if (File.Exists(site.Path + @"\bin\Zalrivex.Skyline.Library.dll"))
             {

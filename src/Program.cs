@@ -373,7 +373,7 @@ namespace SkylinePurge
 
             // On a parse failure this returns an empty SqlDatabase rather than null, so the
             // printouts below do not throw.
-            SqlDetails = GettDatabaseLoginDetails ("Skyline", webSite);
+            SqlDetails = GetDatabaseLoginDetails ("Skyline", webSite);
             Console.WriteLine("SQL Instance: " + SqlDetails.Server);
             Console.WriteLine("SQL Database: " + SqlDetails.DatabaseName);
 
@@ -519,7 +519,7 @@ namespace SkylinePurge
         /// user and password. Any failure is logged, and the returned object keeps whatever fields
         /// were set.
         /// </summary>
-        private static ObjectHelper.SqlDatabase GettDatabaseLoginDetails(string database, ObjectHelper.WebSite website)
+        private static ObjectHelper.SqlDatabase GetDatabaseLoginDetails(string database, ObjectHelper.WebSite website)
         {
             ObjectHelper.SqlDatabase sqlDatabase = new ObjectHelper.SqlDatabase();
             try
@@ -576,7 +576,7 @@ namespace SkylinePurge
             }
             catch (Exception ex)
             {
-                LogHelper.LogToFile("!!! Unexpected error in GettDatabaseLoginDetails: " + ex.Message);
+                LogHelper.LogToFile("!!! Unexpected error in GetDatabaseLoginDetails: " + ex.Message);
             }
             return sqlDatabase;
         }
