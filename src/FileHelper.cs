@@ -140,11 +140,11 @@ namespace SkylinePurge
 
             foreach (var file in Directory.GetFiles(path))
             {
-                var selectedFile = File.GetAttributes(file);
+                var attributes = File.GetAttributes(file);
                 // File.Delete fails on read-only files, so the flag is cleared first; XOR is used
                 // only when the bit is set, so it clears it and never sets it.
-                if ((selectedFile & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
-                    File.SetAttributes(file, selectedFile ^ FileAttributes.ReadOnly);
+                if ((attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
+                    File.SetAttributes(file, attributes ^ FileAttributes.ReadOnly);
                 File.Delete(file);
             }
             

@@ -6,9 +6,9 @@ namespace SkylinePurge
     class LogHelper
     {
         /// <summary>
-        /// Despite the name, the log is only rotated, and only when oversized; errors are ignored.
+        /// Rotates the log when it is oversized; errors are ignored.
         /// </summary>
-        public static void DeleteLogFile()
+        public static void RotateLogFile()
         {
             try
             {

@@ -31,13 +31,13 @@ namespace SkylinePurge
         static List<Guid> OrphanedDirs;
 
         /// <summary>
-        /// Expects exactly three arguments: site folder, age in days and one mode switch. The log
-        /// file is reset before anything else, so each run's log holds only that run.
+        /// Expects exactly three arguments: site folder, age in days and one mode switch. An
+        /// oversized log file is rotated before anything else.
         /// </summary>
         static int Main(string[] args)
         {
-            // Delete log file if present
-            LogHelper.DeleteLogFile();
+            // Rotate the log file if it has grown too large
+            LogHelper.RotateLogFile();
 
             LogHelper.LogToFile("");
             LogHelper.LogToFile("");
@@ -149,7 +149,7 @@ namespace SkylinePurge
 
                     if (!Orphaned()) return -1;
 
-                    Completed();
+                    LogCompleted();
                     return 1;
 
                 case "-allignoreerrors":
@@ -173,7 +173,7 @@ namespace SkylinePurge
 
                     Orphaned();
 
-                    Completed();
+                    LogCompleted();
                     return 1;
 
                 case "-orders" :
@@ -1129,10 +1129,9 @@ namespace SkylinePurge
         }
 
         /// <summary>
-        /// Logs the end of an -all run. This overload takes no days argument and has nothing to do
-        /// with the archiving step of the same name.
+        /// Logs the end of an -all run.
         /// </summary>
-        static void Completed()
+        static void LogCompleted()
         {
             Log("Completed - " + DateTime.Now);
         }
