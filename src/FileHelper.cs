@@ -117,7 +117,7 @@ namespace SkylinePurge
 
         private static void Log(string logMessage, TextWriter w)
         {
-            w.WriteLine(string.Format("{0}", logMessage));
+            w.WriteLine(logMessage);
             w.Flush();
         }
 

@@ -78,8 +78,7 @@ namespace SkylinePurge
                 return -1;
             }
             
-            // The switch is lowercased here and again in the switch statement, so case labels are
-            // compared against lowercase text.
+            // The switch is lowercased here, so case labels are compared against lowercase text.
             Param = args[2].ToLower();
 
             // The SQL details and DocumentsPath are only set inside this branch. Every mode
@@ -123,7 +122,7 @@ namespace SkylinePurge
                 return -1;
             }
 
-            switch (Param.ToLower())
+            switch (Param)
             {
 
                 // Order matters. Orders go first so that documents used only by those orders stop
@@ -533,9 +532,9 @@ namespace SkylinePurge
                 XmlNode connectionXml = configXml.SelectSingleNode("connectionStrings/add[@name='" + database + "']");
                 if (connectionXml == null)
                 {
-                    foreach (Object parent in configXml.GetElementsByTagName("connectionStrings"))
+                    foreach (XmlNode parent in configXml.GetElementsByTagName("connectionStrings"))
                     {
-                        foreach (XmlNode child in ((XmlNode)parent).ChildNodes)
+                        foreach (XmlNode child in parent.ChildNodes)
                         {
                             if (child.OuterXml.StartsWith("<add name=\"" + database + "\" connectionString"))
                             {
@@ -647,7 +646,7 @@ namespace SkylinePurge
                 try
                 {
                     string preview = Path.Combine(dir, "Preview");
-                    if (Directory.Exists((preview)))
+                    if (Directory.Exists(preview))
                     {
                         DirectoryInfo info = new DirectoryInfo(preview);
                         foreach (FileInfo file in info.GetFiles())
@@ -882,7 +881,6 @@ namespace SkylinePurge
             try
             {
                 var connection = new SqlConnection(SqlDetails.ConnectionString);
-                var command = new SqlCommand();
                 var myCommand = connection.CreateCommand();
                 myCommand.CommandText = sql;
                 myCommand.CommandTimeout = 999;
@@ -993,7 +991,6 @@ namespace SkylinePurge
             {
                 /* We need a list of all the portals in teh system */
                 var connection = new SqlConnection(SqlDetails.ConnectionString);
-                var command = new SqlCommand();
 
                 var myCommand = connection.CreateCommand();
                 // A portal with several Archived statuses yields one row per status, and each row
@@ -1004,12 +1001,12 @@ namespace SkylinePurge
 
                 // Each update runs through NonQuery on its own connection. A second command cannot
                 // run on this connection while the reader is still open.
-                using (System.Data.SqlClient.SqlDataReader myReader = myCommand.ExecuteReader())
+                using (SqlDataReader myReader = myCommand.ExecuteReader())
                 {
                     while (myReader.Read())
                     {
-                        System.Guid portalId = myReader.GetGuid(0);
-                        System.Guid orderDetailStatusId = myReader.GetGuid(1);
+                        Guid portalId = myReader.GetGuid(0);
+                        Guid orderDetailStatusId = myReader.GetGuid(1);
 
                         archived &= NonQuery("UPDATE od SET od.ProductXml = '.',od.Jdf = '.', od.OrderDetailStatusId = @OrderDetailStatusId"
                         + " FROM OrderDetail od join [Order] o on od.OrderId = o.OrderId WHERE o.OrderDate < @PurgeDate"
@@ -1039,7 +1036,6 @@ namespace SkylinePurge
             try
             {
                 var connection = new SqlConnection(SqlDetails.ConnectionString);
-                var command = new SqlCommand();
                 var myCommand = connection.CreateCommand();
                 myCommand.CommandText = sql;
                 myCommand.CommandTimeout = 999;
@@ -1086,7 +1082,7 @@ namespace SkylinePurge
             {
                 // The folder name is the text after the last separator, backslash or slash.
                 var dir = item.Substring(item.LastIndexOfAny(new[] { '\\', '/' }) + 1);
-                Guid guidDir = Guid.Empty;
+                Guid guidDir;
                 if (Guid.TryParse(dir, out guidDir))
                 {
                     dirs.Add(guidDir);
