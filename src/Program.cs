@@ -628,7 +628,7 @@ namespace SkylinePurge
             int count = dirs.Count();
             Log(count + " directories to process.");
             int counter = 0;
-            // Check and remove Thumnnails
+            // Check and remove Thumbnails
             foreach (String dir in dirs)
             {
                 counter++;
@@ -787,7 +787,7 @@ namespace SkylinePurge
 
             StringBuilder sql;
 
-            // This call all deleted documents
+            // This catches all deleted documents
             sql = new StringBuilder();
             sql.AppendLine("DELETE FROM Document");
             sql.AppendLine("WHERE LibraryId is NULL");
@@ -989,7 +989,7 @@ namespace SkylinePurge
             bool archived = true;
             try
             {
-                /* We need a list of all the portals in teh system */
+                /* We need a list of all the portals in the system */
                 var connection = new SqlConnection(SqlDetails.ConnectionString);
 
                 var myCommand = connection.CreateCommand();
