@@ -77,7 +77,7 @@ namespace SkylinePurge
         }
 
         /// <summary>
-        /// Returns an empty string when the library is absent or cannot be loaded.
+        /// Returns an empty string when the library is absent or its version cannot be read.
         /// </summary>
         public static string GetAssemblyVersion(ObjectHelper.WebSite site)
         {
